@@ -1,4 +1,5 @@
 using DravaVia.API.Data;
+using DravaVia.API.Internal.WebSocket;
 using System;
 using System.IO;
 using System.Text;
@@ -25,8 +26,6 @@ using System.Diagnostics.CodeAnalysis;
 
 namespace DravaVia.API
 {
-    public delegate void ConnectionStateDelegate(ConnectionState oldState, ConnectionState newState);
-    
     public class DravaViaAPI: IDisposable
     {
 		internal static String PACKET_SEP = ":";
@@ -2214,14 +2213,14 @@ namespace DravaVia.API
                 if (!IPAddress.TryParse(ip, out temp))
                 {
                     // this seems to be a domain name so we need to ping it to get the IP
-                    var process = Process.Start(new ProcessStartInfo("ping.exe") { ArgumentList = { "-4", "-n", "1", ip }, RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true });
+                    var process = Process.Start(new ProcessStartInfo("ping.exe") { Arguments = "-4 -n 1 " + ip, RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true });
                     var result = process.StandardOutput.ReadToEnd();
                     var m = System.Text.RegularExpressions.Regex.Match(result, "([0-9]+.[0-9]+.[0-9]+.[0-9]+)");
                     if (m.Success)
                         ip = m.Groups[1].Value;
                 }
 
-                var process2 = Process.Start(new ProcessStartInfo("arp.exe") { ArgumentList = { "-a", ip }, RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true });
+                var process2 = Process.Start(new ProcessStartInfo("arp.exe") { Arguments = "-a " + ip, RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true });
                 var result2 = process2.StandardOutput.ReadToEnd();
                 // The IP goes into the pattern unescaped, and the first token after it in the arp
                 // output is taken as the MAC.

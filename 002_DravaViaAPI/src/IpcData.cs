@@ -257,8 +257,8 @@ namespace DravaVia.API
                     await writer.WriteLineAsync(send);
                     await writer.FlushAsync();
                     // Blocks until the other end has read the line, so only one message is in
-                    // flight at a time.
-                    sender.WaitForPipeDrain();
+                    // flight at a time. Mono has no pipe drain on Unix; there the flush suffices.
+                    try { sender.WaitForPipeDrain(); } catch (PlatformNotSupportedException) { }
                 }
             } catch (Exception f) {
                 IsBroken = true;
