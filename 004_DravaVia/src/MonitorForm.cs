@@ -176,6 +176,7 @@ namespace DravaVia
             this.Top = settings.Monitor_Y;
             this.Width = settings.Monitor_W;
             this.Height = settings.Monitor_H;
+            this.WindowState = (FormWindowState)settings.Monitor_WindowState;
         }
 
         private void MonitorForm_FormClosing(object sender, FormClosingEventArgs e)

@@ -19,7 +19,7 @@ namespace DravaVia {
             if (args.Length > 0)
                 Log.Write("Arguments: '" + String.Join("' '", args) + "'");
 
-            if (!Environment.UserInteractive) {
+            if (!Environment.UserInteractive && Type.GetType("Mono.Runtime") == null) {
                 Log.Write($"Client needs UserInteractive mode. Closing.");
                 return;
             }
