@@ -3,6 +3,7 @@
 # www.api-server.example, so that the client's code runs unchanged against it.
 #   stubs/apiserver.sh start [--user NAME --password PW --addons ID,ID]   |   stubs/apiserver.sh stop
 # Its files (certificate, request log requests.log, uploads, pid) are kept in $APISERVER_DATA.
+# The add-on it knows by default is the example's (examples/ExampleAddon).
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 data=${APISERVER_DATA:-/tmp/dravavia-apiserver}
@@ -21,7 +22,7 @@ case "${1:-}" in
     cmp -s "$data/cert.pem" "$trusted" || { cp "$data/cert.pem" "$trusted"; update-ca-certificates >/dev/null 2>&1; }
     grep -q " $name\$" /etc/hosts || echo "127.0.0.1 $name" >> /etc/hosts
     nohup dotnet "$data/bin/ApiServer.dll" --cert "$data/cert.pem" --key "$data/key.pem" --data "$data" \
-      --user demo --password secret "$@" > "$data/server.out" 2>&1 &
+      --user demo --password secret --addons 5d0f3c2a-7b1e-4c8d-9a6f-2e4b8c1d0a57 "$@" > "$data/server.out" 2>&1 &
     echo $! > "$data/pid"
     for _ in $(seq 1 60); do
       curl -sf "https://$name/" >/dev/null && { echo "api server stand-in started (pid $(cat "$data/pid"), log $data/requests.log)"; exit 0; }

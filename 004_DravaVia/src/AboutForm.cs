@@ -2,6 +2,7 @@ using DravaVia.API;
 using DravaVia.Global;
 using System;
 using System.Drawing;
+using System.IO;
 using System.ServiceProcess;
 using System.Windows.Forms;
 
@@ -21,6 +22,7 @@ namespace DravaVia
         private PMSettings settings;
         private DravaViaAPI api;
         private MonitorForm monitor;
+        private readonly AddonLoader addons = new AddonLoader();
 
         public AboutForm()
         {
@@ -59,6 +61,8 @@ namespace DravaVia
             api.Registered += (account_uid, client_key) => SaveKeys();
             api.KeyChanged += client_key => SaveKeys();
             api.ConnectionStateChanged += (oldState, newState) => BeginInvoke(new Action(UpdateState));
+            addons.Load(api, Path.Combine(Application.StartupPath, "Addons"));
+            Application.ApplicationExit += (sender, e) => addons.Stop();
             DravaViaAPI.LoadStrings(null, settings.CurrentLanguage);
             UpdateState();
             trayIcon.Visible = true;
