@@ -69,16 +69,15 @@ namespace DravaVia
 
             if (settings.Monitor_Visible)
                 ShowMonitor();
-            HandleCommandLine(Environment.GetCommandLineArgs());
+            HandleCommandLine(cmdLine);
             api.Connect();
         }
 
         /// <summary>
         /// Runs a command line: the program's own, and those that later starts hand over.
         /// </summary>
-        internal void HandleCommandLine(string[] args)
+        internal void HandleCommandLine(DravaViaCommandLine cmdLine)
         {
-            var cmdLine = new DravaViaCommandLine(args);
             if (cmdLine.Exit)
             {
                 HideTrayIcon();

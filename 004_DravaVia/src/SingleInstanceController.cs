@@ -43,7 +43,7 @@ namespace DravaVia
                         server.WaitForConnection();
                         var handedOver = new StreamReader(server).ReadToEnd().Split('\n');
                         Log.Write("Command line handed over: " + string.Join(" ", handedOver));
-                        form.BeginInvoke(new Action(() => form.HandleCommandLine(handedOver)));
+                        form.BeginInvoke(new Action(() => form.HandleCommandLine(new DravaViaCommandLine(handedOver))));
                     }
                 }
             }) { IsBackground = true, Name = "SingleInstanceController" }.Start();
