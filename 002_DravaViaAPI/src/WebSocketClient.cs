@@ -86,12 +86,13 @@ namespace DravaVia.API.Internal.WebSocket
                     }
 
                     var text = result.MessageType == WebSocketMessageType.Text;
+                    var bytes = data.ToArray();
                     OnMessage?.Invoke(new MessageEventArgs
                     {
-                        Data = text ? Encoding.UTF8.GetString(data.ToArray()) : null,
+                        Data = text ? Encoding.UTF8.GetString(bytes) : null,
                         IsText = text,
                         IsBinary = !text,
-                        RawData = data.ToArray()
+                        RawData = bytes
                     });
                 }
             }
