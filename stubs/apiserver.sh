@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts or stops the stand-in for the DravaVia server (stubs/ApiServer) on 127.0.0.1:443 as
 # www.api-server.example, so that the client's code runs unchanged against it.
-#   stubs/apiserver.sh start [--user NAME --password PW --addons ID,ID]   |   stubs/apiserver.sh stop
+#   stubs/apiserver.sh start [--user NAME --password PW --addons ID,ID --ping SECONDS]   |   stubs/apiserver.sh stop
 # Its files (certificate, request log requests.log, uploads, pid) are kept in $APISERVER_DATA.
 # The add-on it knows by default is the example's (examples/ExampleAddon).
 set -euo pipefail
@@ -33,5 +33,5 @@ case "${1:-}" in
     [ -f "$data/pid" ] && kill "$(cat "$data/pid")" 2>/dev/null || true
     rm -f "$data/pid" ;;
   *)
-    echo "usage: $0 start [--user NAME --password PW --addons ID,ID] | stop" >&2; exit 2 ;;
+    echo "usage: $0 start [--user NAME --password PW --addons ID,ID --ping SECONDS] | stop" >&2; exit 2 ;;
 esac

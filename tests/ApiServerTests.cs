@@ -38,7 +38,7 @@ namespace DravaVia.Tests
         }
 
         [Fact]
-        public void ConnectRegistersStartsASessionAndOpensTheSocket_LoginChecksThePassword()
+        public void ConnectRegistersStartsASessionAndOpensTheSocket_ThePingsReachTheApi_LoginChecksThePassword()
         {
             using (var api = new DravaViaAPI("test-key", "acc-connect", "", "test-pc"))
             {
@@ -55,6 +55,13 @@ namespace DravaVia.Tests
                 Assert.True(api.IsConnected);
                 Assert.Equal("demo", api.UserName);
                 WaitFor(() => { lock (states) return states.Contains(ConnectionState.Connected); }, "state Connected");
+
+                // The stand-in pings every --ping seconds (20 unless set); the API counts pings as
+                // messages for its watchdog.
+                var pinged = false;
+                var onMessage = api.websocket.OnMessage;
+                api.websocket.OnMessage = e => { pinged |= e.IsPing; onMessage(e); };
+                WaitFor(() => pinged, "a ping", 30);
             }
 
             using (var api = new DravaViaAPI("test-key", "", "", "test-pc"))
@@ -134,7 +141,7 @@ namespace DravaVia.Tests
             var reloaded = new DravaViaSettings("settings", "", "uid");
             var loaded = false;
             reloaded.Loaded += () => loaded = true;
-            reloaded.Init(api);
+            reloaded.Init(api, true);
             WaitFor(() => loaded, "settings loaded");
             Assert.True(reloaded.AsBool("log_wss_messages", false));
             Assert.Equal(api.Settings.AsString("country", ""), reloaded.AsString("country", "-"));

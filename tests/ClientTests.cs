@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using DravaVia.API;
 using DravaVia.Global;
@@ -62,9 +63,62 @@ namespace DravaVia.Tests
 
                 var answered = false;
                 api.CallUpdated += (call, state) => answered |= state == CallState.Connected;
-                api.ReportCall(null, "line-form", "c-form", "+4930777", "100", CallState.Ringing, CallDirection.In);
+                var reported = false;
+                api.ReportCall(null, "line-form", "c-form", "+4930777", "100", CallState.Ringing, CallDirection.In, "", call => reported = true);
+                Pump(() => reported, "call reported");
                 Assert.False(new SingleInstanceController(new AboutForm(), new[] { "DravaVia.exe", "answer:+4930777" }).First);
                 Pump(() => answered, "call answered");
+            }
+            finally
+            {
+                form.HideTrayIcon();
+                api.Dispose();
+            }
+        }
+
+        [Fact]
+        public void TheClientConnectsAgainWhenTheServerClosesItsSocket()
+        {
+            RunClient("{\"AccountUID\":\"acc-drop\"}", api =>
+            {
+                var session = api.SessionKey;
+                using (var server = new System.Net.Http.HttpClient())
+                    server.PostAsync("https://www.api-server.example/control/close", new System.Net.Http.StringContent("{\"account\":\"acc-drop\"}")).Result.EnsureSuccessStatusCode();
+                Pump(() => api.IsConnected && api.SessionKey != session, "a new session");
+            });
+        }
+
+        [Fact]
+        public void TheKeysSurviveTheMonitorsClose_ALaterKeySaveKeepsTheMonitorsState()
+        {
+            RunClient("{\"AccountUID\":\"acc-keys\",\"Monitor_Visible\":true}", api =>
+            {
+                var firstKey = api.ClientKey;
+                Application.OpenForms.OfType<MonitorForm>().Single().Close();
+                var saved = PMSettings.Load();
+                Assert.Equal(("acc-keys", firstKey, false), (saved.AccountUID, saved.ClientUID, saved.Monitor_Visible));
+
+                api.Register("demo", "secret");
+                Pump(() => api.ClientKey != firstKey && (saved = PMSettings.Load()).ClientUID == api.ClientKey, "the new keys saved");
+                Assert.False(saved.Monitor_Visible);
+            });
+        }
+
+        /// <summary>
+        /// Starts the client as the program does, with this settings.json, and runs the job once it
+        /// is connected.
+        /// </summary>
+        private static void RunClient(string settingsJson, Action<DravaViaAPI> job)
+        {
+            NewUserFolders();
+            File.WriteAllText(Path.Combine(DravaViaProgram.DataFolder, "settings.json"), settingsJson);
+            var form = new AboutForm();
+            form.Start();
+            var api = DravaViaAPI.Instance;
+            try
+            {
+                Pump(() => api.IsConnected, "connected");
+                job(api);
             }
             finally
             {

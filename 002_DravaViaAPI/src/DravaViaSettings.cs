@@ -28,9 +28,10 @@ namespace DravaVia.API
         }
 
         /// <summary>
-        /// With load the values are fetched from &lt;category&gt;/get, then Loaded is raised.
+        /// With load the values are fetched from &lt;category&gt;/get, then Loaded is raised; without,
+        /// the caller sets them (SetAllValues).
         /// </summary>
-        public void Init(DravaViaAPI api, bool load = true)
+        public void Init(DravaViaAPI api, bool load = false)
         {
             this.api = api;
             if (!load) return;

@@ -60,9 +60,11 @@ namespace DravaVia
             api.Log += message => Log.Write(message);
             api.Registered += (account_uid, client_key) => SaveKeys();
             api.KeyChanged += client_key => SaveKeys();
+            api.DisConnected += () => api.Connect();
+            api.ConnectFailed += () => api.Connect();
             api.ConnectionStateChanged += (oldState, newState) => BeginInvoke(new Action(UpdateState));
             addons.Load(api, Path.Combine(Application.StartupPath, "Addons"));
-            Application.ApplicationExit += (sender, e) => addons.Stop();
+            Application.ApplicationExit += (sender, e) => { addons.Stop(); api.Dispose(); };
             DravaViaAPI.LoadStrings(null, settings.CurrentLanguage);
             UpdateState();
             trayIcon.Visible = true;
@@ -101,6 +103,7 @@ namespace DravaVia
         private void SaveKeys()
         {
             if (api.ClientKey == "") return;
+            settings = PMSettings.Load();
             settings.AccountUID = api.AccountUid;
             settings.ClientUID = api.ClientKey;
             settings.Save();

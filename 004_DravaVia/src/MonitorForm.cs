@@ -181,7 +181,7 @@ namespace DravaVia
 
         private void MonitorForm_FormClosing(object sender, FormClosingEventArgs e)
         {
-            settings.SaveMonitorFormState(this, e.CloseReason != CloseReason.UserClosing);
+            PMSettings.Load().SaveMonitorFormState(this, e.CloseReason != CloseReason.UserClosing);
         }
     }
 }

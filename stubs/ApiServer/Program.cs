@@ -1,7 +1,7 @@
 // Stand-in for the DravaVia server (https://www.api-server.example/api/ and its websocket), a
 // sign-in service that commands its clients. It keeps in memory what clients send and hands it
 // back; it is no rebuild of the real service.
-// Arguments: --cert F --key F --user NAME --password PW [--addons ID,ID] [--data DIR]
+// Arguments: --cert F --key F --user NAME --password PW [--addons ID,ID] [--data DIR] [--ping SECONDS]
 using System.Net;
 using System.Net.WebSockets;
 using System.Security.Cryptography.X509Certificates;
@@ -18,6 +18,7 @@ var host = "www.api-server.example";
 var user = Option("user", "demo");
 var password = Option("password", "demo");
 var knownAddons = Option("addons", "").Split(',', StringSplitOptions.RemoveEmptyEntries).ToHashSet();
+var pingInterval = TimeSpan.FromSeconds(int.Parse(Option("ping", "20")));
 
 var builder = WebApplication.CreateBuilder();
 builder.Logging.ClearProviders();
@@ -47,10 +48,14 @@ JsonObject Page(List<JsonObject> all, Dictionary<string, string> f)
     });
 }
 
+List<WebSocket> AccountSockets(string account)
+{
+    lock (gate) return state.Sockets.Where(s => s.Account == account).Select(s => s.Socket).ToList();
+}
+
 async Task Push(string account, string type, JsonObject data)
 {
-    List<WebSocket> sockets;
-    lock (gate) sockets = state.Sockets.Where(s => s.Account == account).Select(s => s.Socket).ToList();
+    var sockets = AccountSockets(account);
     var bytes = Encoding.UTF8.GetBytes(new JsonObject { ["type"] = type, ["data"] = data }.ToJsonString());
     foreach (var socket in sockets)
     {
@@ -87,6 +92,10 @@ JsonObject NewClient(string account, Dictionary<string, string> f)
 
 JsonObject FindCall(string account, string uid) =>
     state.Calls.FirstOrDefault(c => (string)c["account"] == account && ((string)c["uid"] == uid || (string)c["caller"] == uid || (string)c["called"] == uid));
+
+// A note is unseen until it has a "seen" date.
+List<JsonObject> Notes(string account, bool onlyUnseen) =>
+    state.Notes.Where(n => (string)n["account"] == account && (!onlyUnseen || string.IsNullOrEmpty(n["seen"]?.ToString()))).Select(Public).ToList();
 
 JsonObject Public(JsonObject o)
 {
@@ -134,6 +143,14 @@ JsonObject Handle(string path, Dictionary<string, string> f, string clientKey, s
             if (!state.Clients.TryGetValue(F("client_key"), out var c)) return Err("UNKNOWNCLIENT");
             c.Session = NewId("sk");
             return Ok(new JsonObject { ["session_key"] = c.Session, ["call_ping_time"] = 30, ["user_uid"] = "u-" + c.Account, ["user_name"] = user, ["user_email"] = user + "@api-server.example", ["device_uid"] = c.Device });
+        }
+        case "strings/getstrings":
+        {
+            var language = F("language_code");
+            if (!state.Strings.TryGetValue(language, out var strings)) state.Strings[language] = strings = new Dictionary<string, string>();
+            for (int i = 0; f.ContainsKey($"names[{i}]"); i++)
+                strings.TryAdd(F($"names[{i}]"), F($"values[{i}]"));
+            return Ok(new JsonObject { ["items"] = new JsonArray(strings.Select(s => (JsonNode)new JsonObject { ["name"] = s.Key, ["value"] = s.Value }).ToArray()) });
         }
         case "auth/connect":
         {
@@ -294,12 +311,14 @@ JsonObject Handle(string path, Dictionary<string, string> f, string clientKey, s
             if (path == "numbers/getContacts") return Ok(new JsonObject { ["items"] = new JsonArray(contacts) });
             return Ok(new JsonObject { ["number"] = F("number"), ["details"] = new JsonObject { ["country_code"] = F("country"), ["international"] = F("number") }, ["contacts"] = new JsonArray(contacts) });
         }
-        case "notes/notifications":
-            return Ok(new JsonObject { ["notes"] = new JsonArray(), ["todos"] = new JsonArray() });
-        case "notes/unseen":
         case "notes/items":
+            return Page(Notes(account, false), f);
+        case "notes/unseen":
+            return Page(Notes(account, true), f);
+        case "notes/notifications":
+            return Ok(new JsonObject { ["notes"] = new JsonArray(Notes(account, true).ToArray<JsonNode>()), ["todos"] = new JsonArray(state.Todos.Where(t => (string)t["account"] == account).Select(Public).ToArray<JsonNode>()) });
         case "addons/items":
-            return Page(new List<JsonObject>(), f);
+            return Page(knownAddons.Select(id => new JsonObject { ["identifier"] = id, ["avatar"] = $"https://{host}/api/downloads/getAddonAvatar?identifier={id}" }).ToList(), f);
         case "addons/get":
             if (!knownAddons.Contains(F("identifier"))) return Err("NOTFOUND");
             return Ok(new JsonObject { ["settings"] = Settings("addons", F("identifier")).DeepClone(), ["version"] = "1.0.0.0" });
@@ -311,14 +330,6 @@ JsonObject Handle(string path, Dictionary<string, string> f, string clientKey, s
         case "addons/startClientSync":
         case "numbers/setLookupData":
             return Ok();
-        case "strings/getstrings":
-        {
-            var language = F("language_code");
-            if (!state.Strings.TryGetValue(language, out var strings)) state.Strings[language] = strings = new Dictionary<string, string>();
-            for (int i = 0; f.ContainsKey($"names[{i}]"); i++)
-                strings.TryAdd(F($"names[{i}]"), F($"values[{i}]"));
-            return Ok(new JsonObject { ["items"] = new JsonArray(strings.Select(s => (JsonNode)new JsonObject { ["name"] = s.Key, ["value"] = s.Value }).ToArray()) });
-        }
     }
     return Err("NOTFOUND", "unknown endpoint " + path);
 }
@@ -383,12 +394,11 @@ app.Map("/", async (HttpContext ctx) =>
     string account;
     lock (gate) account = pair.Length == 2 && state.Clients.TryGetValue(pair[0], out var c) && c.Session == pair[1] ? c.Account : null;
     if (account == null) return Results.Unauthorized();
-    using var socket = await ctx.WebSockets.AcceptWebSocketAsync();
+    // kept alive with websocket pings, which the client answers
+    using var socket = await ctx.WebSockets.AcceptWebSocketAsync(new WebSocketAcceptContext { KeepAliveInterval = pingInterval, KeepAliveTimeout = pingInterval });
     var entry = (Account: account, Socket: (WebSocket)socket);
     lock (gate) state.Sockets.Add(entry);
     Log("socket open " + account);
-    // a binary keep-alive, which the client counts as a message and otherwise ignores
-    using var keepAlive = new Timer(_ => Send(socket, new byte[] { 0 }, WebSocketMessageType.Binary), null, 20000, 20000);
     await Drain(socket, async text =>
     {
         Log("socket " + account + " " + text);
@@ -410,13 +420,41 @@ app.MapPost("/control/push", async (HttpRequest request) =>
     return Results.Text("{\"state\":\"ok\"}", "application/json");
 });
 
+// Lets a run close an account's session sockets, as a server going away does: {"account":...}
+app.MapPost("/control/close", async (HttpRequest request) =>
+{
+    var account = (string)JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())["account"];
+    foreach (var socket in AccountSockets(account))
+        await Send(socket, null, WebSocketMessageType.Close);
+    Log("close " + account);
+    return Results.Text("{\"state\":\"ok\"}", "application/json");
+});
+
+// Lets a run add a note or a to-do for an account, as the server's users do. The body holds the
+// account and the item's fields: {"account":...,"title":...,"body":...} (a to-do: "note", "due_at").
+app.MapPost("/control/{kind}", async (HttpRequest request, string kind) =>
+{
+    if (kind != "note" && kind != "todo") return Results.NotFound();
+    var item = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync()).AsObject();
+    item["uid"] ??= NewId(kind);
+    item["created"] ??= DateTime.Now.ToString("s");
+    lock (gate) (kind == "note" ? state.Notes : state.Todos).Add(item);
+    Log("add " + kind + " " + item.ToJsonString());
+    return Results.Text(Ok(Public(item)).ToJsonString(), "application/json");
+});
+
+Log("started");
 app.Run();
 
-// One send at a time on any socket, as WebSocket requires.
+// One send (or close) at a time on any socket, as WebSocket requires.
 static async Task Send(WebSocket socket, byte[] bytes, WebSocketMessageType type = WebSocketMessageType.Text)
 {
     await Sending.Lock.WaitAsync();
-    try { await socket.SendAsync(bytes, type, true, CancellationToken.None); }
+    try
+    {
+        if (type == WebSocketMessageType.Close) await socket.CloseOutputAsync(WebSocketCloseStatus.EndpointUnavailable, "going away", CancellationToken.None);
+        else await socket.SendAsync(bytes, type, true, CancellationToken.None);
+    }
     catch (Exception) { }
     finally { Sending.Lock.Release(); }
 }
@@ -437,7 +475,8 @@ static async Task Drain(WebSocket socket, Func<string, Task> onText = null)
             } while (!result.EndOfMessage);
             if (result.MessageType == WebSocketMessageType.Close)
             {
-                await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+                if (socket.State == WebSocketState.CloseReceived)
+                    await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
                 break;
             }
             if (onText != null && result.MessageType == WebSocketMessageType.Text) await onText(text.ToString());
@@ -460,7 +499,7 @@ class State
 {
     public Dictionary<string, Client> Clients = new();
     public Dictionary<string, JsonObject> Settings = new();
-    public List<JsonObject> Sources = new(), Calls = new(), Contacts = new();
+    public List<JsonObject> Sources = new(), Calls = new(), Contacts = new(), Notes = new(), Todos = new();
     public Dictionary<string, JsonObject> Messages = new();
     public Dictionary<string, Dictionary<string, string>> Strings = new();
     public Dictionary<string, string> PendingConnects = new(), ShortUrls = new();
