@@ -17,9 +17,13 @@ case "${1:-}" in
     dotnet build "$here/ApiServer" -c Release -o "$data/bin" -v q -nologo >/dev/null
     [ -f "$data/cert.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -days 365 -subj "/CN=$name" \
       -addext "subjectAltName=DNS:$name" -keyout "$data/key.pem" -out "$data/cert.pem" 2>/dev/null
-    # the system trusts it (Mono's store follows update-ca-certificates)
+    # the system trusts it (Mono's store follows update-ca-certificates); an earlier certificate of
+    # this name goes first, since Mono's store would drop the new one with it (same file name)
     trusted=/usr/local/share/ca-certificates/dravavia-api-server.crt
-    cmp -s "$data/cert.pem" "$trusted" || { cp "$data/cert.pem" "$trusted"; update-ca-certificates >/dev/null 2>&1; }
+    if ! cmp -s "$data/cert.pem" "$trusted"; then
+      [ -f "$trusted" ] && { rm "$trusted"; update-ca-certificates >/dev/null 2>&1; }
+      cp "$data/cert.pem" "$trusted"; update-ca-certificates >/dev/null 2>&1
+    fi
     grep -q " $name\$" /etc/hosts || echo "127.0.0.1 $name" >> /etc/hosts
     nohup dotnet "$data/bin/ApiServer.dll" --cert "$data/cert.pem" --key "$data/key.pem" --data "$data" \
       --user demo --password secret --addons 5d0f3c2a-7b1e-4c8d-9a6f-2e4b8c1d0a57 "$@" > "$data/server.out" 2>&1 &
