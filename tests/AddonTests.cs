@@ -13,12 +13,6 @@ namespace DravaVia.Tests
     {
         private const string Example = "5d0f3c2a-7b1e-4c8d-9a6f-2e4b8c1d0a57";
 
-        private static void ServerCall(string path, string body)
-        {
-            using var client = new System.Net.Http.HttpClient();
-            client.PostAsync(DravaViaAPI.ApiUrl.Replace("/api/", "/") + path, new System.Net.Http.StringContent(body)).Result.EnsureSuccessStatusCode();
-        }
-
         [Fact]
         public void TheLoaderStartsTheExampleAndHandsItActions_UpdatesAndUnknownAddonsAreTold()
         {
@@ -34,7 +28,7 @@ namespace DravaVia.Tests
             ApiServerTests.WaitFor(() => addon.IsRunning, "add-on started");
             Assert.True(addon.IsFreshInstalled);
 
-            ServerCall("control/push", "{\"account\":\"" + api.AccountUid + "\",\"type\":\"ADDON_ACTION\",\"data\":{\"identifier\":\"" + Example + "\",\"action\":\"greet\",\"settings\":{\"who\":\"Ann\"}}}");
+            ApiServerTests.ServerCall("control/push", "{\"account\":\"" + api.AccountUid + "\",\"type\":\"ADDON_ACTION\",\"data\":{\"identifier\":\"" + Example + "\",\"action\":\"greet\",\"settings\":{\"who\":\"Ann\"}}}");
             var log = Path.Combine(ApiServerTests.ServerData, "requests.log");
             ApiServerTests.WaitFor(() => File.ReadAllText(log).Contains("POST messages/add type=info&role=" + Example + "_greet&message=Example add-on action greet&details={\"who\":\"Ann\"}"), "message saved");
             loader.Stop();

@@ -27,6 +27,15 @@ namespace DravaVia.Tests
             }
         }
 
+        /// <summary>
+        /// A call to the stand-in's control routes (control/push, control/close, ...).
+        /// </summary>
+        public static void ServerCall(string path, string body)
+        {
+            using var client = new System.Net.Http.HttpClient();
+            client.PostAsync(DravaViaAPI.ApiUrl.Replace("/api/", "/") + path, new System.Net.Http.StringContent(body)).Result.EnsureSuccessStatusCode();
+        }
+
         public static DravaViaAPI Connected(string account = "")
         {
             var api = new DravaViaAPI("test-key", account == "" ? "acc-" + Guid.NewGuid().ToString("N") : account, "", "test-pc");

@@ -82,8 +82,7 @@ namespace DravaVia.Tests
             RunClient("{\"AccountUID\":\"acc-drop\"}", api =>
             {
                 var session = api.SessionKey;
-                using (var server = new System.Net.Http.HttpClient())
-                    server.PostAsync("https://www.api-server.example/control/close", new System.Net.Http.StringContent("{\"account\":\"acc-drop\"}")).Result.EnsureSuccessStatusCode();
+                ApiServerTests.ServerCall("control/close", "{\"account\":\"acc-drop\"}");
                 Pump(() => api.IsConnected && api.SessionKey != session, "a new session");
             });
         }
