@@ -89,8 +89,13 @@ namespace DravaVia.Tests
         {
             using var api = Connected();
             var imported = new List<Contact>();
+            // The API runs up to ten requests at once, so each import waits for the one before:
+            // the server lists contacts in the order it stored them.
             foreach (var name in new[] { "Ann", "Bob", "Cid" })
+            {
                 api.ImportContact(c => { lock (imported) imported.Add(c); }, "test", name, "Main St 1", "", "1234", "Town", "DE", "", "+49 30 " + name.Length, "work");
+                WaitFor(() => { lock (imported) return imported.Exists(c => c?.Name == name); }, name);
+            }
             Contact empty = new Contact(null, null);
             api.ImportContact(c => empty = c, "test", "", "", "", "", "", "", "");
             WaitFor(() => { lock (imported) return imported.Count == 3; }, "three contacts");
@@ -146,6 +151,9 @@ namespace DravaVia.Tests
             using var api = Connected();
             WaitFor(() => api.Settings.AsString("country", "") != "", "country set after the first load");
             api.Settings["log_wss_messages"] = true;
+            // Both sets run beside other requests: the reload below starts once the server has them.
+            WaitFor(() => api.CallApiAsync("settings/get", DravaViaAPI.MkArgs()).Result is JsonObject res && res.TryGetValue("settings", out var held)
+                && held is JsonObject onServer && onServer.ContainsKey("country") && onServer.ContainsKey("log_wss_messages"), "both settings on the server");
 
             var reloaded = new DravaViaSettings("settings", "", "uid");
             var loaded = false;
