@@ -35,7 +35,7 @@ namespace DravaVia.Tests
             Assert.True(flags.Exit && flags.DoShowMonitor && flags.AutoConnect && flags.StopService);
             Assert.False(flags.RestartService || flags.DoUninstall || flags.ReportLogs);
             Assert.Equal(("c1", "c2", "ab12"), (flags.AnswerCall, flags.HangupCall, flags.SetupKey));
-            Assert.Equal("", Parse("setupfile:C:\\setup_ab12.exe").SetupKey);
+            Assert.Equal("ab12", Parse("setupfile:C:\\setup_ab12.exe").SetupKey);
         }
 
         [Fact]

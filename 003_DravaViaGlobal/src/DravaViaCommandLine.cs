@@ -130,9 +130,8 @@ public class DravaViaCommandLine
 					_restartService = true;
 					break;
 				case "setupfile":
-					// Only the part before a second ':' is kept, so a path containing a drive
-					// letter like "C:\x" is cut to "C".
-					_setupFile = s.Length >= 2 ? s[1] : "";
+					// The rest is joined again, so a path with a drive letter like "C:\x" stays whole.
+					_setupFile = s.Length >= 2 ? string.Join(":", s, 1, s.Length - 1) : "";
 					break;
 				case "reportlogs":
 					_reportLogs = true;
