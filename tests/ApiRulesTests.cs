@@ -35,9 +35,10 @@ namespace DravaVia.Tests
             Assert.StartsWith("2020-01-02T03:04:05", args["when"]);
             Assert.Equal("cmdline", args["meta[context][provider]"]);
 
-            var query = new Uri("http://host/x?a=1&a=2&b=x=y&c").QueryParameters();
+            var query = new Uri("http://host/x?a=1&a=2&b=x=y&c&t=ab==").QueryParameters();
             Assert.Equal("1,2", query["a"]);
             Assert.Equal("x=y", query["b"]);
+            Assert.Equal("ab==", query["t"]);
             Assert.Equal("", query["c"]);
         }
 

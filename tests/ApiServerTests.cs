@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using DravaVia.API;
 using DravaVia.API.Data;
@@ -34,6 +35,18 @@ namespace DravaVia.Tests
         {
             using var client = new System.Net.Http.HttpClient();
             client.PostAsync(DravaViaAPI.ApiUrl.Replace("/api/", "/") + path, new System.Net.Http.StringContent(body)).Result.EnsureSuccessStatusCode();
+        }
+
+        /// <summary>
+        /// An address on this machine that nothing listens on yet.
+        /// </summary>
+        public static string FreeLocalUrl()
+        {
+            var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            port.Start();
+            var url = "http://127.0.0.1:" + ((System.Net.IPEndPoint)port.LocalEndpoint).Port + "/";
+            port.Stop();
+            return url;
         }
 
         public static DravaViaAPI Connected(string account = "")
@@ -112,6 +125,12 @@ namespace DravaVia.Tests
             WaitFor(() => paging != null, "second page");
             Assert.Equal("Cid", Assert.Single(api.Contacts.Items).Name);
             Assert.Equal(2, paging.CurrentPage);
+
+            // a reset drops a refresh that is still pending
+            api.Contacts.Refresh(100);
+            api.Contacts.Reset();
+            Thread.Sleep(500);
+            Assert.False(api.Contacts.IsLoaded);
         }
 
         [Fact]
@@ -163,12 +182,26 @@ namespace DravaVia.Tests
             Assert.True(reloaded.AsBool("log_wss_messages", false));
             Assert.Equal(api.Settings.AsString("country", ""), reloaded.AsString("country", "-"));
 
+            // no buffer from an earlier run: both languages are asked of the server
+            foreach (var code in new[] { "xx", "yy" })
+                foreach (var buffered in Directory.GetFiles(Path.GetTempPath(), "DravaVia_strings_*_" + code + ".pmsb"))
+                    File.Delete(buffered);
             Dictionary<string, string> strings = null;
             var language = "";
             DravaViaAPI.LoadStrings((code, loadedStrings) => { language = code; strings = loadedStrings; }, "xx");
             WaitFor(() => language == "xx", "strings");
             Assert.Equal("not found", strings["ERR_NOTFOUND"]);
             Assert.Equal("not found", DravaViaAPI.GetString("ERR_NOTFOUND"));
+
+            // another language is asked of the server, though its names are all loaded already
+            strings = null;
+            DravaViaAPI.LoadStrings((code, loadedStrings) => { language = code; strings = loadedStrings; }, "yy");
+            WaitFor(() => language == "yy", "strings of another language");
+            Assert.Equal("not found", strings?["ERR_NOTFOUND"]);
+
+            // logging the calls needs no log handler
+            api.Settings["log_api_calls"] = true;
+            Assert.True(api.CallApiAsync("settings/get", DravaViaAPI.MkArgs()).Wait(10000));
         }
 
         [Fact]
@@ -179,6 +212,18 @@ namespace DravaVia.Tests
             api.DownloadFile(DravaViaAPI.ApiUrl + "downloads/getsound?uid=s5", "", path => downloaded = path);
             WaitFor(() => downloaded != null, "download");
             Assert.Equal("getsound s5\n", File.ReadAllText(downloaded));
+
+            // a file of another host is fetched without the keys
+            var otherHost = FreeLocalUrl();
+            using var other = new System.Net.HttpListener { Prefixes = { otherHost } };
+            other.Start();
+            downloaded = null;
+            api.DownloadFile(otherHost + "logo.png", "", path => downloaded = path);
+            var context = other.GetContextAsync();
+            Assert.True(context.Wait(10000));
+            Assert.Null(context.Result.Request.Headers["Authorization"]);
+            context.Result.Response.Close(new byte[] { 1, 2 }, false);
+            WaitFor(() => downloaded != null, "download from another host");
 
             var upload = Path.GetTempFileName();
             File.WriteAllText(upload, "log lines");
@@ -192,6 +237,22 @@ namespace DravaVia.Tests
             var log = Path.Combine(ServerData, "requests.log");
             WaitFor(() => File.ReadAllText(log).Contains("\"event\":\"register_instance\",\"identifier\":\"instance-1\""), "request on the socket");
             WaitFor(() => api._requests.Count == 0, "websocket response");
+        }
+
+        [Fact]
+        public void NumberLookupDataSendsWhatChangedSinceTheLastSave()
+        {
+            using var api = Connected();
+            var data = new PhoneNumber(api, SimpleJson.DeserializeObject<JsonObject>("{\"number\":\"+4930555\",\"notificationData\":{\"name\":\"Ann\",\"city\":\"Town\"}}")).NotificationData;
+            var log = Path.Combine(ServerData, "requests.log");
+            var before = File.ReadAllLines(log).Length;
+            int Sent(string name) => File.ReadAllLines(log).Skip(before).Count(l => l.EndsWith("numbers/setLookupData number=+4930555&origin=test&data[name]=" + name));
+            foreach (var (name, times) in new[] { ("Bob", 1), ("Ann", 1), ("Bob", 2) })
+            {
+                data.Name = name;
+                data.Save("test");
+                WaitFor(() => Sent(name) == times, name + " sent");
+            }
         }
 
         [Fact]

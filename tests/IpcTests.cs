@@ -53,6 +53,16 @@ namespace DravaVia.Tests
             var response = SimpleJson.DeserializeObject<JsonObject>(joined);
             Assert.Equal("42", response["id"]);
             Assert.Equal(12000, response["text"].ToString().Length);
+
+            // a request that times out unanswered may be sent again
+            Assert.Empty(await IpcData.Request(new JsonObject { ["cmd"] = "slow" }, 1));
+            Assert.Empty(await IpcData.Request(new JsonObject { ["cmd"] = "slow" }, 1));
+
+            // the peer closing its end breaks the link
+            peerWrite.Dispose();
+            var until = DateTime.Now.AddSeconds(5);
+            while (!IpcData.IsBroken && DateTime.Now < until) await Task.Delay(50);
+            Assert.True(IpcData.IsBroken);
             IpcData.Terminate();
         }
     }

@@ -66,7 +66,7 @@ namespace DravaVia.API
         internal IWebSocketClient websocket;
         internal Dictionary<int, WsRequest> _requests = new Dictionary<int, WsRequest>();
 		private static readonly HttpClient httpClient = new HttpClient(new HttpClientHandler { Proxy = new PMProxy(), ServerCertificateCustomValidationCallback = ValidateServerCertificate });
-        private static readonly List<String> ssl_whitelist = new List<string>() { ApiServer };
+        private static readonly List<String> ssl_whitelist = new List<string>();
         private static Dictionary<String, JsonObject> _callCache = new Dictionary<string, JsonObject>();
 
         #region Constructor
@@ -284,11 +284,14 @@ namespace DravaVia.API
             }
             // Actions queued through WhenConnected are one-shot: they run once for the first
             // matching signal and are then removed.
-            if (signalActions.ContainsKey(signalname))
+            Dictionary<string, SignalDelegate>? actions;
+            lock (signalActions)
+                if (signalActions.TryGetValue(signalname, out actions))
+                    signalActions.Remove(signalname);
+            if (actions != null)
             {
-                foreach (var action in signalActions[signalname].Values)
+                foreach (var action in actions.Values)
                     action();
-                signalActions.Remove(signalname);
             }
         }
         #endregion
@@ -510,7 +513,9 @@ namespace DravaVia.API
                 {
                     using (var request = new HttpRequestMessage(HttpMethod.Get, relative_url))
                     {
-                        AddAuthorization(request);
+                        // The keys go only to the API, never to another host.
+                        if (relative_url.StartsWith(ApiUrl))
+                            AddAuthorization(request);
                         using (var response = await httpClient.SendAsync(request).ConfigureAwait(false))
                         {
                             response.EnsureSuccessStatusCode();
@@ -1011,7 +1016,7 @@ namespace DravaVia.API
             if (this.ConnectionStateChanged != null)
                 foreach (ConnectionStateDelegate listener in ConnectionStateChanged.GetInvocationList())
                     Task.Run(() => {
-                        try { listener(old, _connectionState); }
+                        try { listener(old, state); }
                         catch (Exception ex) { RaiseLog(ex); }
                     });
         }
@@ -1764,6 +1769,8 @@ namespace DravaVia.API
 			StopTimer(_stringReloader);
 			if (language_code == "")
 				language_code = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName;
+			// Strings loaded for another language are no answer for this one.
+			bool ask_server = _current_language_code != language_code;
 			_current_language_code = language_code;
 
 			// The buffer is kept per app version and language, and is reused for up to 7 days
@@ -1796,14 +1803,13 @@ namespace DravaVia.API
 			String url = "strings/getstrings/?language_code=" + language_code;
 			NameValueCollection data = new NameValueCollection();
 			int idx = 0;
-            bool ask_server = false;
 			foreach (String key in _knownStrings.Keys)
 			{
 				data.Add("names[" + idx.ToString() + "]", key);
                 data.Add("values[" + idx.ToString() + "]", _knownStrings[key]);
 				idx++;
-                // The server is asked only when a known name is missing from the loaded strings.
-                // Otherwise ready receives null.
+                // The server is asked for a new language or when a known name is missing from the
+                // loaded strings. Otherwise ready receives null.
                 if(!_loadedStrings.ContainsKey(key))
                     ask_server = true;
             }
@@ -1825,7 +1831,7 @@ namespace DravaVia.API
 							client.AddAuthorization(request);
 						request.Content = CreateFormContent(data);
 						if (client != null && client.Settings.AsBool("log_api_calls", false))
-							client.Log("URL: " + url);
+							client.RaiseLog("URL: " + url);
 						using (var response = await httpClient.SendAsync(request).ConfigureAwait(false))
 						{
 							response.EnsureSuccessStatusCode();
@@ -2100,7 +2106,7 @@ namespace DravaVia.API
         #region Report logs
         public void ReportLogs(String issue, String filename)
         {
-            issue = Uri.EscapeUriString(issue);
+            issue = Uri.EscapeDataString(issue);
             UploadFile("auth/reportlogs?issue=" + issue, filename, (JsonObject) =>
                 {
                     // The issue text is escaped before the upload, and the log shows only the part
@@ -2490,11 +2496,14 @@ namespace DravaVia.API
                             // On a cache hit the stored object is handed to Success and no request
                             // is sent. If Success throws, the item falls through to a real
                             // request.
-                            if (cache.ContainsKey(item.CacheKey))
+                            JsonObject? cached;
+                            lock (cache)
+                                cache.TryGetValue(item.CacheKey, out cached);
+                            if (cached != null)
                             {
                                 try
                                 {
-                                    item.Success(cache[item.CacheKey]);
+                                    item.Success(cached);
                                     continue;
                                 }
                                 catch { }
@@ -2502,7 +2511,7 @@ namespace DravaVia.API
                         }
 
                         if (DravaViaAPI.Instance.Settings.AsBool("log_api_calls", false))
-							DravaViaAPI.Instance.Log("URL: " + item.Url + ", Data: " + String.Join(", ", item.Data.AllKeys.Select(key => key + "=" + (key == "password" ? "***" : item.Data[key]))));
+							DravaViaAPI.Instance.RaiseLog("URL: " + item.Url + ", Data: " + String.Join(", ", item.Data.AllKeys.Select(key => key + "=" + (key == "password" ? "***" : item.Data[key]))));
 
 						var content = "";
 						try
@@ -2529,7 +2538,7 @@ namespace DravaVia.API
 							    content = regex.Replace(raw, "");
 							    var json = SimpleJson.DeserializeObject(content) as JsonObject;
 							    if (DravaViaAPI.Instance.Settings.AsBool("log_api_calls", false))
-								    DravaViaAPI.Instance.Log("Response to " + item.Url + ": " + json);
+								    DravaViaAPI.Instance.RaiseLog("Response to " + item.Url + ": " + json);
 
 							    if (json != null)
 							    {
@@ -2543,7 +2552,8 @@ namespace DravaVia.API
                                         // Nothing in this class removes entries, so they last as
                                         // long as the process.
                                         if (item.CacheKey != "")
-                                            cache[item.CacheKey] = json;
+                                            lock (cache)
+                                                cache[item.CacheKey] = json;
 								    }
 							    }
 							    // Success runs even after an error response has been handled, and

@@ -189,7 +189,7 @@ namespace DravaVia.API
             // instances share the first list.
             if (ssl_whitelist == null)
             {
-                ssl_whitelist = new List<string>() { ApiServer };
+                ssl_whitelist = new List<string>();
                 ServicePointManager.ServerCertificateValidationCallback += (sender, certificate, chain, sslPolicyErrors) =>
                 {
                     if (sslPolicyErrors == System.Net.Security.SslPolicyErrors.None)
@@ -305,11 +305,14 @@ namespace DravaVia.API
 
             // Actions queued by WhenConnected run once and are then dropped. They need a fresh
             // registration to fire again.
-            if (signalActions.ContainsKey(signalname))
+            Dictionary<string, SignalDelegate> actions;
+            lock (signalActions)
+                if (signalActions.TryGetValue(signalname, out actions))
+                    signalActions.Remove(signalname);
+            if (actions != null)
             {
-                foreach (SignalDelegate action in signalActions[signalname].Values)
+                foreach (SignalDelegate action in actions.Values)
                     action();
-                signalActions.Remove(signalname);
             }
         }
 
@@ -502,8 +505,9 @@ namespace DravaVia.API
 
             WebClient wc = new WebClient { Proxy = new PMProxy() };
             // Basic auth uses the client key as user name and the session key as password. The
-            // same scheme is used for every API request.
-            wc.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(ClientKey + ":" + SessionKey));
+            // same scheme is used for every API request, and the keys go to no other host.
+            if (!relative_url.StartsWith("http") || relative_url.StartsWith(ApiUrl))
+                wc.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(ClientKey + ":" + SessionKey));
             wc.Encoding = Encoding.UTF8;
             wc.DownloadFileCompleted += wc_DownloadFileCompleted;
             wc.DownloadProgressChanged += wc_DownloadProgressChanged;
@@ -526,10 +530,12 @@ namespace DravaVia.API
 
         private void wc_DownloadFileCompleted(object sender, AsyncCompletedEventArgs e)
         {
-            // On failure the error is only logged, and ready is not called.
+            // On failure the error is only logged and the client let go; ready is not called.
             if (e.Error != null)
             {
                 RaiseLog(e.Error);
+                lock (webclients)
+                    webclients.Remove(sender as WebClient);
                 return;
             }
 
@@ -2685,9 +2691,12 @@ namespace DravaVia.API
                                     item.CacheKey += key + item.Data[key];
                                 // A cache hit calls Success synchronously on this worker, with no
                                 // network request.
-                                if (cache.ContainsKey(item.CacheKey))
+                                JsonObject cached;
+                                lock (cache)
+                                    cache.TryGetValue(item.CacheKey, out cached);
+                                if (cached != null)
                                 {
-                                    item.Success(cache[item.CacheKey]);
+                                    item.Success(cached);
                                     continue;
                                 }
                             }
@@ -2697,7 +2706,7 @@ namespace DravaVia.API
                             // sent before startSession succeeds carry an empty session key.
                             wc.Headers[HttpRequestHeader.Authorization] = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(DravaViaAPI.Instance.ClientKey + ":" + DravaViaAPI.Instance.SessionKey));
                             if (DravaViaAPI.Instance.Settings.AsBool("log_api_calls", false))
-                                DravaViaAPI.Instance.Log("URL: " + item.Url + ", Data: " + string.Join(", ", item.Data.AllKeys.Select(key => key + "=" + item.Data[key])));
+                                DravaViaAPI.Instance.RaiseLog("URL: " + item.Url + ", Data: " + string.Join(", ", item.Data.AllKeys.Select(key => key + "=" + item.Data[key])));
                             string result = "";
                             try
                             {
@@ -2708,7 +2717,7 @@ namespace DravaVia.API
                                 result = regexes.Replace(result, "");
                                 JsonObject js = SimpleJson.DeserializeObject(result) as JsonObject;
                                 if (DravaViaAPI.Instance.Settings.AsBool("log_api_calls", false))
-                                    DravaViaAPI.Instance.Log("Response to " + item.Url + ": " + js);
+                                    DravaViaAPI.Instance.RaiseLog("Response to " + item.Url + ": " + js);
 
                                 // js is null when the body is a JSON array or not an object.
                                 // Success is still called with null in that case.
@@ -2721,7 +2730,8 @@ namespace DravaVia.API
                                     if (Generics.Get<string>(js, "state", "ok") == "err")
                                         DravaViaAPI.Instance.HandleApiErrorResponse(item.Url, js);
                                     else if (item.CacheKey != "")
-                                        cache[item.CacheKey] = js;
+                                        lock (cache)
+                                            cache[item.CacheKey] = js;
                                 }
 
                                 item.Success(js);

@@ -166,10 +166,10 @@ namespace DravaVia.API
             }
 
             // Repeated keys are joined with commas, e.g. "?a=1&a=2" gives a="1,2"; "=" inside a
-            // value is kept by rejoining the split parts.
+            // value, trailing or doubled ones too, is kept by rejoining the split parts.
             return uri.Query.TrimStart('?')
                             .Split(new[] { '&', ';' }, StringSplitOptions.RemoveEmptyEntries)
-                            .Select(parameter => parameter.Split(new[] { '=' }, StringSplitOptions.RemoveEmptyEntries))
+                            .Select(parameter => parameter.Split(new[] { '=' }))
                             .GroupBy(parts => parts[0], 
                                      parts => parts.Length > 2 ? string.Join("=", parts, 1, parts.Length - 1)
                                                                : parts.Length > 1 ? parts[1]

@@ -72,17 +72,19 @@ namespace DravaVia.API
         internal static bool TryMatchResponse(JsonObject json)
         {
             IpcData match = null;
-            foreach (var join in requests) {
-                // Different fallback values keep an entry without an id from matching a message
-                // without an id.
-                if (join.request != null && join.request.Get("id", "a") == json.Get("id", "b")) {
-                    match = join;
-                    break;
+            lock (requests) {
+                foreach (var join in requests) {
+                    // Different fallback values keep an entry without an id from matching a message
+                    // without an id.
+                    if (join.request != null && join.request.Get("id", "a") == json.Get("id", "b")) {
+                        match = join;
+                        break;
+                    }
                 }
-            }
-            if (match != null) {
-                requests.Remove( match );
-                match.response = json;
+                if (match != null) {
+                    requests.Remove( match );
+                    match.response = json;
+                }
             }
             return match != null;
         }
@@ -133,19 +135,21 @@ namespace DravaVia.API
         {
             // Each pending id is copied into the new request so that only the rest of the content
             // is compared; the fresh id is assigned afterwards.
-            foreach (var i in requests) {
-                request["id"] = i.request!["id"];
-                if ((i.request?.ToString() ?? "") == (request?.ToString() ?? "")) {
-                    return new JsonObject() { ["err"] = "same_request_in_progress" };
-                }
-            }
-            request["id"] = NextId;
             var packet = new IpcData() { request = request };
-            requests.Add( packet );
+            lock (requests) {
+                foreach (var i in requests) {
+                    request["id"] = i.request!["id"];
+                    if ((i.request?.ToString() ?? "") == (request?.ToString() ?? "")) {
+                        return new JsonObject() { ["err"] = "same_request_in_progress" };
+                    }
+                }
+                request["id"] = NextId;
+                requests.Add( packet );
+            }
             Send( request?.ToString() ?? "", true );
 
             // Polls every 10 ms until the reader fills response; on timeout an empty object is
-            // returned, and the entry is never removed from requests.
+            // returned, and the entry is removed from requests.
             return await Task.Run( () => {
                 var depart = DateTime.Now.AddSeconds( timeout_seconds );
                 while (packet.response == null && DateTime.Now < depart) {
@@ -153,6 +157,9 @@ namespace DravaVia.API
                 }
                 if (packet.response == null) {
                     Log( "Request timed out: " + packet.request?.ToString() );
+                    lock (requests) {
+                        requests.Remove( packet );
+                    }
                 }
                 return packet.response != null ? packet.response : new JsonObject();
             });
@@ -275,7 +282,7 @@ namespace DravaVia.API
                 while (!terminate.IsCancellationRequested) {
                     string? rs = await reader.ReadLineAsync();
                     if (rs == null) {
-                        continue;
+                        throw new EndOfStreamException();
                     }
                     // When a line starts with the same six characters twice, the first copy is
                     // dropped and the rest parsed.

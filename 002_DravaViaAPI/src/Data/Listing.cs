@@ -79,10 +79,11 @@ namespace DravaVia.API.Data {
         }
 
         /// <summary>
-        /// After Reset the listing counts as not loaded, so paging calls and Refresh do nothing
-        /// until Load.
+        /// After Reset the listing counts as not loaded, so paging calls and Refresh, a pending one
+        /// too, do nothing until Load.
         /// </summary>
         public void Reset() {
+            DravaViaAPI.StopTimer(_refresher);
             items = null;
             currentInfo = null;
         }

@@ -128,9 +128,11 @@ namespace DravaVia.API.Data {
                 return;
             }
 
-            // _saved is not updated afterwards, so the same changes are sent again on the next
-            // Save.
-            api.CallApi("numbers/setLookupData", args, true);
+            // What is sent becomes the saved state that the next Save compares with.
+            api.CallApi("numbers/setLookupData", args);
+            foreach (var key in _data.Keys) {
+                _saved.Set(key, _data[key]);
+            }
         }
     }
 }
