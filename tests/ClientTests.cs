@@ -103,6 +103,33 @@ namespace DravaVia.Tests
             });
         }
 
+        [Fact]
+        public void TheLocalInterfaceAnswersTheServicesPagesOnly_AFailedRequestLeavesItServing()
+        {
+            var url = ApiServerTests.FreeLocalUrl();
+            using var local = new HttpInterface("127.0.0.1", (uint)new Uri(url).Port)
+            {
+                onRequest = (path, data) => path == "/fail" ? throw new InvalidOperationException() : new JsonObject { ["path"] = path }
+            };
+            using var client = new System.Net.Http.HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+            System.Net.Http.HttpResponseMessage From(string origin)
+            {
+                var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, url + "ok");
+                request.Headers.Add("Origin", origin);
+                return client.SendAsync(request).Result;
+            }
+
+            // the request whose handler fails ends, whatever the client makes of it
+            client.GetAsync(url + "fail").ContinueWith(request => request.Exception).Wait();
+            var page = From("https://www.api-server.example");
+            Assert.Contains("/ok", page.Content.ReadAsStringAsync().Result);
+            Assert.Equal("https://www.api-server.example", page.Headers.GetValues("Access-Control-Allow-Origin").Single());
+
+            var foreign = From("https://elsewhere.example");
+            Assert.Contains("not_found", foreign.Content.ReadAsStringAsync().Result);
+            Assert.NotEqual("https://elsewhere.example", foreign.Headers.GetValues("Access-Control-Allow-Origin").Single());
+        }
+
         /// <summary>
         /// Starts the client as the program does, with this settings.json, and runs the job once it
         /// is connected.

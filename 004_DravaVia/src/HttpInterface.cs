@@ -48,40 +48,47 @@ namespace DravaVia
 
                 HttpListenerRequest req = ctx.Request;
                 HttpListenerResponse resp = ctx.Response;
-                JsonObject reqData = new JsonObject();
-                using (StreamReader sr = new StreamReader(req.InputStream, req.ContentEncoding)) {
-                    String bodyData = sr.ReadToEnd();
-                    try {
-                        if (bodyData != "") {
-                            reqData = SimpleJson.DeserializeObject<JsonObject>(bodyData);
+                try {
+                    JsonObject reqData = new JsonObject();
+                    using (StreamReader sr = new StreamReader(req.InputStream, req.ContentEncoding)) {
+                        String bodyData = sr.ReadToEnd();
+                        try {
+                            if (bodyData != "") {
+                                reqData = SimpleJson.DeserializeObject<JsonObject>(bodyData);
+                            }
+                        }
+                        catch  {
+                            reqData = new JsonObject();
                         }
                     }
-                    catch  {
-                        reqData = new JsonObject();
+                    var params_ = Generics.QueryParameters(req.Url);
+                    foreach (string k in params_.Keys) {
+                        if (!reqData.ContainsKey(k))
+                            reqData[k] = params_[k];
                     }
+                    JsonObject resultData = null;
+                    // Only the service's own pages may use this interface from a browser.
+                    string serviceOrigin = DravaViaAPI.ApiUrl.Replace("/api/", "");
+                    string referngUrl = Generics.GetD(req.Headers, "Origin", serviceOrigin);
+                    if (req.HttpMethod.ToLower() == "options") {
+                        resultData = okResponse;
+                    } else if (onRequest != null && referngUrl == serviceOrigin){
+                        resultData = onRequest(req.Url.AbsolutePath, reqData);
+                    }
+                    if (resultData == null) resultData = notFoundResponse;
+                    byte[] encodedResponse = Encoding.UTF8.GetBytes($"{resultData}" ?? "");
+                    resp.ContentType = "application/json";
+                    resp.ContentEncoding = Encoding.UTF8;
+                    resp.ContentLength64 = encodedResponse.Length;
+                    resp.AddHeader("Access-Control-Allow-Origin", serviceOrigin);
+                    resp.AddHeader("Access-Control-Allow-Headers", "*");
+                    resp.AddHeader("Access-Control-Allow-Private-Network", "true");
+                    await resp.OutputStream.WriteAsync(encodedResponse, 0, encodedResponse.Length);
+                    resp.Close();
+                } catch {
+                    // A failed request or a client gone away ends this request, not the server.
+                    resp.Abort();
                 }
-                var params_ = Generics.QueryParameters(req.Url);
-                foreach (string k in params_.Keys) {
-                    if (!reqData.ContainsKey(k))
-                        reqData[k] = params_[k];
-                }
-                JsonObject resultData = null;
-                string referngUrl = Generics.GetD(req.Headers, "Origin", "*");
-                if (req.HttpMethod.ToLower() == "options") {
-                    resultData = okResponse;
-                } else if (onRequest != null){
-                    resultData = onRequest(req.Url.AbsolutePath, reqData);
-                }
-                if (resultData == null) resultData = notFoundResponse;
-                byte[] encodedResponse = Encoding.UTF8.GetBytes($"{resultData}" ?? "");
-                resp.ContentType = "application/json";
-                resp.ContentEncoding = Encoding.UTF8;
-                resp.ContentLength64 = encodedResponse.Length;
-                resp.AddHeader("Access-Control-Allow-Origin", referngUrl);
-                resp.AddHeader("Access-Control-Allow-Headers", "*");
-                resp.AddHeader("Access-Control-Allow-Private-Network", "true");
-                await resp.OutputStream.WriteAsync(encodedResponse, 0, encodedResponse.Length);
-                resp.Close();
             }
         }
 

@@ -140,6 +140,7 @@ namespace DravaVia
                         int h = 0, w = 0;
                         if (!int.TryParse(param, out h)) h = Height;
                         if (!int.TryParse(param2, out w)) w = Width;
+                        Size = new Size(w, h);
                         break;
                     case "openurl":
                         Uri target;

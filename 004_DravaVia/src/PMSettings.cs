@@ -112,10 +112,12 @@ namespace DravaVia
         {
             Monitor_WindowState = (int)frm.WindowState;
             Monitor_Visible = vis;
-            Monitor_X = frm.Left;
-            Monitor_Y = frm.Top;
-            Monitor_W = frm.Width;
-            Monitor_H = frm.Height;
+            // A minimized form is off screen; its place and size before are kept.
+            var bounds = frm.WindowState == FormWindowState.Minimized ? frm.RestoreBounds : frm.Bounds;
+            Monitor_X = bounds.Left;
+            Monitor_Y = bounds.Top;
+            Monitor_W = bounds.Width;
+            Monitor_H = bounds.Height;
             Save();
         }
     }
