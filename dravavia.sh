@@ -3,8 +3,8 @@
 # Xvfb when there is no display. The arguments go to DravaVia.exe; when a client is running already,
 # it gets them handed over (e.g. ./dravavia.sh call:+4930123456, ./dravavia.sh exit).
 cd "$(dirname "$0")" || exit 1
-exe=004_DravaVia/bin/Debug/net48/DravaVia.exe
-[ -f "$exe" ] || dotnet build 004_DravaVia -v q -nologo >/dev/null || exit 1
+exe=DravaVia/bin/Debug/net48/DravaVia.exe
+[ -f "$exe" ] || dotnet build DravaVia -v q -nologo >/dev/null || exit 1
 curl -sf https://www.api-server.example/ >/dev/null 2>&1 || stubs/apiserver.sh start >/dev/null || exit 1
 if [ -z "${DISPLAY:-}" ]; then
   export DISPLAY=:77
