@@ -32,10 +32,7 @@ namespace DravaVia.API
     /// result.
     /// </summary>
     public delegate void ListingDelegate<T>(List<T> list, Data.PagingInfo info);
-    /// <summary>
-    /// The contact listing names its list parameter calls, but it holds Contact items.
-    /// </summary>
-    public delegate void ContactListingDelegate(List<Data.Contact> calls, Data.PagingInfo info);
+    public delegate void ContactListingDelegate(List<Data.Contact> contacts, Data.PagingInfo info);
     public delegate void CallListingDelegate(List<Data.Call> calls, Data.PagingInfo info);
 
     public delegate void SignalDravaViaAddonDelegate(DravaViaAddon addon);

@@ -633,9 +633,9 @@ namespace DravaVia.API
                 IWebSocketClient? ws = null;
                 CallApi("auth/connect", args, (res) =>
                 {
-                    var url = Generics.Get<String>(res, "socket_url", "");
-                    var url2 = Generics.Get<String>(res, "auth_url", "");
-                    if (url == "" || url2 == "")
+                    var socket_url = Generics.Get<String>(res, "socket_url", "");
+                    var auth_url = Generics.Get<String>(res, "auth_url", "");
+                    if (socket_url == "" || auth_url == "")
                     {
                         err_result = SimpleJson.DeserializeObject<JsonObject>("{\"error\":\"invalid init data\"}");
                         return;
@@ -644,7 +644,7 @@ namespace DravaVia.API
                     // The first socket message carries the result. A normal close with code 1000
                     // means the user refused, and any other close or error ends the wait with its
                     // reason.
-                    ws = GetWebSocketClient == null ? new WebSocketClient(url) : GetWebSocketClient(url);
+                    ws = GetWebSocketClient == null ? new WebSocketClient(socket_url) : GetWebSocketClient(socket_url);
                     ws.OnMessage = e => auth_result = SimpleJson.DeserializeObject(e.Data) as JsonObject;
                     ws.OnClose = e =>
                     {
@@ -674,7 +674,7 @@ namespace DravaVia.API
 
                     // The browser is opened only after the socket is listening, so the result
                     // cannot arrive before a handler exists.
-                    Process.Start(new ProcessStartInfo { FileName = url2, UseShellExecute = true });
+                    Process.Start(new ProcessStartInfo { FileName = auth_url, UseShellExecute = true });
                 }, false);
 
                 // timeout after 60 seconds to prevent orphan threads
@@ -710,7 +710,7 @@ namespace DravaVia.API
 			// This does nothing unless connected. The keys are cleared only after the server
 			// confirms the uninstall.
 			if (!IsConnected) return;
-			CallApi("auth/uninstall", MkArgs(), (JsonObject) =>
+			CallApi("auth/uninstall", MkArgs(), (res) =>
 			{
 				this.Disconnect();
 				client_key = "";
@@ -2058,10 +2058,10 @@ namespace DravaVia.API
 		public void GetNotifications(int due_in_minutes, DataReadyDelegate<Notifications>? onready)
 		{
 			if (onready == null) return;
-			CallApi("notes/notifications", MkArgs("due_in_minutes", due_in_minutes), (JsonObject) =>
+			CallApi("notes/notifications", MkArgs("due_in_minutes", due_in_minutes), (res) =>
 			{
 				Notifications? notifications = null;
-				try { notifications = new Notifications(this, JsonObject); }catch{ }
+				try { notifications = new Notifications(this, res); }catch{ }
 				onready(notifications);
 			}, (call, error, message) =>
 			{
@@ -2079,10 +2079,10 @@ namespace DravaVia.API
             if (onready == null) return;
 			// This lookup is cached, so repeated queries with the same number and country are
 			// answered without a request.
-			CallApi("numbers/info", MkArgs("number", potential_number).Put("country", Settings.AsString("country", "")), (JsonObject) =>
+			CallApi("numbers/info", MkArgs("number", potential_number).Put("country", Settings.AsString("country", "")), (res) =>
             {
                 PhoneNumber? number = null;
-                try { number = new PhoneNumber(this, JsonObject); } catch { }
+                try { number = new PhoneNumber(this, res); } catch { }
                 onready(number);
             }, (call, error, message) =>
             {
@@ -2107,7 +2107,7 @@ namespace DravaVia.API
         public void ReportLogs(String issue, String filename)
         {
             issue = Uri.EscapeDataString(issue);
-            UploadFile("auth/reportlogs?issue=" + issue, filename, (JsonObject) =>
+            UploadFile("auth/reportlogs?issue=" + issue, filename, (res) =>
                 {
                     // The issue text is escaped before the upload, and the log shows only the part
                     // before the first '|'.
@@ -2226,14 +2226,14 @@ namespace DravaVia.API
                         ip = m.Groups[1].Value;
                 }
 
-                var process2 = Process.Start(new ProcessStartInfo("arp.exe") { Arguments = "-a " + ip, RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true });
-                var result2 = process2.StandardOutput.ReadToEnd();
+                var arpProcess = Process.Start(new ProcessStartInfo("arp.exe") { Arguments = "-a " + ip, RedirectStandardOutput = true, UseShellExecute = false, CreateNoWindow = true });
+                var arpOutput = arpProcess.StandardOutput.ReadToEnd();
                 // The IP goes into the pattern unescaped, and the first token after it in the arp
                 // output is taken as the MAC.
-                var m2 = System.Text.RegularExpressions.Regex.Match(result2, ip + @"\s+([^\s]+)\s");
-                if (m2.Success)
+                var macMatch = System.Text.RegularExpressions.Regex.Match(arpOutput, ip + @"\s+([^\s]+)\s");
+                if (macMatch.Success)
                 {
-                    _ip2Mac[original_ip] = m2.Groups[1].Value;
+                    _ip2Mac[original_ip] = macMatch.Groups[1].Value;
                     return _ip2Mac[original_ip];
                 }
             }
@@ -2270,19 +2270,19 @@ namespace DravaVia.API
 			CallApi("auth/ping", MkArgs("get_versions", get_versions), (json) =>
 			{
 				if (onready == null) return;
-				var raw1 = Generics.Get<JsonObject?>(json, "versions", null);
+				var rawVersions = Generics.Get<JsonObject?>(json, "versions", null);
                 // Missing sections become empty collections, so onready always receives two
                 // non-null collections.
-                if (raw1 == null) raw1 = new JsonObject();
+                if (rawVersions == null) rawVersions = new JsonObject();
 				var versions = new NameValueCollection();
-				foreach (var key in raw1!.Keys)
-					versions.Put(key, raw1[key].ToString());
+				foreach (var key in rawVersions.Keys)
+					versions.Put(key, rawVersions[key].ToString());
 
-				var raw2 = Generics.Get<JsonObject?>(json, "md5", null);
-				if(raw2 == null) raw2 = new JsonObject();
+				var rawMd5 = Generics.Get<JsonObject?>(json, "md5", null);
+				if(rawMd5 == null) rawMd5 = new JsonObject();
 				var md5 = new NameValueCollection();
-				foreach (var key in raw2!.Keys)
-					md5.Put(key, raw2[key].ToString());
+				foreach (var key in rawMd5.Keys)
+					md5.Put(key, rawMd5[key].ToString());
 
 				onready(versions, md5);
 			}, false);

@@ -4,7 +4,6 @@ using System;
 using System.Diagnostics;
 
 using System.IO.Pipes;
-using SecurityPipeDirection = System.IO.Pipes.PipeDirection;
 using System.Security.Principal;
 
 using System.Threading.Tasks;
@@ -73,11 +72,11 @@ namespace DravaVia.API
         {
             IpcData match = null;
             lock (requests) {
-                foreach (var join in requests) {
+                foreach (var pending in requests) {
                     // Different fallback values keep an entry without an id from matching a message
                     // without an id.
-                    if (join.request != null && join.request.Get("id", "a") == json.Get("id", "b")) {
-                        match = join;
+                    if (pending.request != null && pending.request.Get("id", "a") == json.Get("id", "b")) {
+                        match = pending;
                         break;
                     }
                 }
@@ -151,8 +150,8 @@ namespace DravaVia.API
             // Polls every 10 ms until the reader fills response; on timeout an empty object is
             // returned, and the entry is removed from requests.
             return await Task.Run( () => {
-                var depart = DateTime.Now.AddSeconds( timeout_seconds );
-                while (packet.response == null && DateTime.Now < depart) {
+                var timeout = DateTime.Now.AddSeconds( timeout_seconds );
+                while (packet.response == null && DateTime.Now < timeout) {
                     Thread.Sleep( 10 );
                 }
                 if (packet.response == null) {

@@ -21,11 +21,11 @@ namespace DravaVia.Service
 			// service control manager.
 			if (Environment.UserInteractive)
 			{
-                var _identity = WindowsIdentity.GetCurrent();
-                var _principal = new WindowsPrincipal(_identity);
-                var _isAdmin = _principal.IsInRole(WindowsBuiltInRole.Administrator);
+                var identity = WindowsIdentity.GetCurrent();
+                var principal = new WindowsPrincipal(identity);
+                var isAdmin = principal.IsInRole(WindowsBuiltInRole.Administrator);
 
-				if (!_isAdmin)
+				if (!isAdmin)
 				{
 					Console.WriteLine("This is a Service executable.");
 					Console.WriteLine("Please only use to un-/install the service.");

@@ -69,10 +69,10 @@ namespace DravaVia
                     JsonObject resultData = null;
                     // Only the service's own pages may use this interface from a browser.
                     string serviceOrigin = DravaViaAPI.ApiUrl.Replace("/api/", "");
-                    string referngUrl = Generics.GetD(req.Headers, "Origin", serviceOrigin);
+                    string origin = Generics.GetD(req.Headers, "Origin", serviceOrigin);
                     if (req.HttpMethod.ToLower() == "options") {
                         resultData = okResponse;
-                    } else if (onRequest != null && referngUrl == serviceOrigin){
+                    } else if (onRequest != null && origin == serviceOrigin){
                         resultData = onRequest(req.Url.AbsolutePath, reqData);
                     }
                     if (resultData == null) resultData = notFoundResponse;

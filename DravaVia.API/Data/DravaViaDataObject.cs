@@ -16,7 +16,7 @@ namespace DravaVia.API.Data {
     public abstract class DravaViaDataObject {
         protected DravaViaAPI api;
         protected JsonObject json;
-        protected List<string> di;
+        protected List<string> notes;
         protected Dictionary<string, MetaData> _metadata;
 
         public Dictionary<string, MetaData> MetaData {
@@ -27,7 +27,7 @@ namespace DravaVia.API.Data {
 
         public List<string> Notes {
             get {
-                return di;
+                return notes;
             }
         }
 
@@ -70,11 +70,11 @@ namespace DravaVia.API.Data {
             if (json != null) {
                 if (Has("notes")) {
                     JsonArray sja = json["notes"] as JsonArray;
-                    di = new List<string>();
+                    notes = new List<string>();
                     // Null entries are skipped; Notes stays null when the key is absent.
                     foreach (object o in sja) {
                         if (o != null) {
-                            di.Add(o.ToString());
+                            notes.Add(o.ToString());
                         }
                     }
                 }
