@@ -747,7 +747,7 @@ namespace DravaVia.API
                 RaiseLog("Trying to reconnect in a minute");
                 StopTimer(_connector);
                 // One-shot timer, because a period of -1 disables repeats.
-                _connector = new System.Threading.Timer((s) => { Connect(); }, null, 60000, -1);
+                _connector = new System.Threading.Timer((s) => { Connect(); }, null, 60000, Timeout.Infinite);
                 return;
             }
 
@@ -1018,7 +1018,7 @@ namespace DravaVia.API
             {
                 StopTimer(_connector);
                 RaiseLog("Server unreachable, trying again in a minute");
-                _connector = new System.Threading.Timer((s) => { Connect(); }, null, 60000, -1);
+                _connector = new System.Threading.Timer((s) => { Connect(); }, null, 60000, Timeout.Infinite);
                 SetConnectionError();
                 return;
             }
@@ -1029,7 +1029,7 @@ namespace DravaVia.API
             {
                 StopTimer(_connector);
                 RaiseLog("Delaying connect...");
-                _connector = new System.Threading.Timer((s) => { Connect(); }, null, 10000, -1);
+                _connector = new System.Threading.Timer((s) => { Connect(); }, null, 10000, Timeout.Infinite);
                 return;
             }
 

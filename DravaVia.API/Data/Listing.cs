@@ -108,7 +108,7 @@ namespace DravaVia.API.Data {
         public void Refresh(int delayMs) {
             if (!IsLoaded) { return; }
             DravaViaAPI.StopTimer(_refresher);
-            _refresher = new Timer(refreshCB, null, delayMs, -1);
+            _refresher = new Timer(refreshCB, null, delayMs, Timeout.Infinite);
         }
         public void FirstPage() {
             if (IsLoaded) {
