@@ -552,7 +552,7 @@ namespace DravaVia.API
                 {
                     using (var request = new HttpRequestMessage(HttpMethod.Post, ApiUrl + relative_url))
                     using (var content = new MultipartFormDataContent())
-                    using (FileStream file = File.OpenRead(filename) as FileStream)
+                    using (FileStream file = File.OpenRead(filename))
                     {
                         AddAuthorization(request);
                         var streamContent = new StreamContent(file);
@@ -1794,8 +1794,7 @@ namespace DravaVia.API
 				if (DateTime.Now.Subtract(File.GetLastWriteTime(bufferfile)).TotalDays < 7)
 				{
 					var raw = File.ReadAllText(bufferfile);
-					var bufferedStrings = (SimpleJson.DeserializeObject(raw) as JsonObject);
-					loaded(bufferedStrings);
+					loaded(SimpleJson.DeserializeObject(raw) as JsonObject);
 					return;
 				}
 			}
@@ -1838,8 +1837,7 @@ namespace DravaVia.API
 							Trace.WriteLine("LoadStrings: new strings arrived" + (ready != null ? ",onready" : ""));
 							Regex regex = new Regex("^[^{\\[]*");
 							var raw = regex.Replace(await response.Content.ReadAsStringAsync().ConfigureAwait(false), "");
-							var loadedJson = (SimpleJson.DeserializeObject(raw) as JsonObject);
-							loaded(loadedJson);
+							loaded(SimpleJson.DeserializeObject(raw) as JsonObject);
 							// data holds two keys per known string, so with 18 strings there are
 							// 36 keys and at least 12 loaded strings are needed before the buffer
 							// is written.

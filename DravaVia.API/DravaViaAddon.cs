@@ -423,7 +423,7 @@ namespace DravaVia.API
         {
             // The arguments sent are identifier, timeout and reason. The timeout is in whatever
             // unit the server expects for "addons/startClientSync".
-            var args = Generics.Put(Generics.Put(DravaViaAPI.MkArgs("identifier", Identifier), "timeout", timeout), "reason", reason);
+            var args = DravaViaAPI.MkArgs("identifier", Identifier).Put("timeout", timeout).Put("reason", reason);
             api.CallApi("addons/startClientSync", args, false);
         }
         protected void TriggerStartCall(string number, NameValueCollection metadata)
@@ -441,7 +441,7 @@ namespace DravaVia.API
             context["related_object"] = relatedObject;
 
             NameValueCollection result = new NameValueCollection();
-            Generics.Put(result, "context", context);
+            result.Put("context", context);
             return result;
         }
 

@@ -54,7 +54,7 @@ namespace DravaVia.API
         /// Ids are random, not sequential, so two pending requests can collide and TryMatchResponse
         /// would then take the first match.
         /// </summary>
-        internal static string NextId => new Random().Next().ToString() ?? "";
+        internal static string NextId => new Random().Next().ToString();
 
         static void Log(string msg)
         { 
@@ -95,7 +95,7 @@ namespace DravaVia.API
             json["is_response"] = true;
             response = json;
 
-            var msg = (response?.ToString() ?? "");
+            var msg = response.ToString();
             // Messages over 5000 characters go out as chunks sharing one random chunk id, followed
             // by a final empty chunk with done=true that tells the reader to reassemble.
             if (msg.Length <= MAX_PIPE_MESSAGE_SIZE) {
@@ -107,11 +107,11 @@ namespace DravaVia.API
                 while (msg.Length > 0) {
                     chunked["data"] = msg.Length > MAX_PIPE_MESSAGE_SIZE ? msg.Substring(0, MAX_PIPE_MESSAGE_SIZE) : msg;
                     msg = msg.Length > MAX_PIPE_MESSAGE_SIZE ? msg.Substring(MAX_PIPE_MESSAGE_SIZE) : "";
-                    Send(chunked?.ToString() ?? "", true);
+                    Send(chunked.ToString(), true);
                 }
                 chunked["done"] = true;
                 chunked["data"] = "";
-                Send(chunked?.ToString() ?? "", true);
+                Send(chunked.ToString(), true);
             }
         }
 
@@ -138,14 +138,14 @@ namespace DravaVia.API
             lock (requests) {
                 foreach (var i in requests) {
                     request["id"] = i.request!["id"];
-                    if ((i.request?.ToString() ?? "") == (request?.ToString() ?? "")) {
+                    if ((i.request?.ToString() ?? "") == request.ToString()) {
                         return new JsonObject() { ["err"] = "same_request_in_progress" };
                     }
                 }
                 request["id"] = NextId;
                 requests.Add( packet );
             }
-            Send( request?.ToString() ?? "", true );
+            Send( request.ToString(), true );
 
             // Polls every 10 ms until the reader fills response; on timeout an empty object is
             // returned, and the entry is removed from requests.
@@ -443,7 +443,7 @@ namespace DravaVia.API
         }
 
         public void Trigger() {
-            Send( (new JsonObject() { ["event"] = this.name, ["data"] = data })?.ToString() ?? "", false );
+            Send( new JsonObject() { ["event"] = this.name, ["data"] = data }.ToString(), false );
         }
 
         #endregion

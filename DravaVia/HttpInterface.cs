@@ -76,7 +76,7 @@ namespace DravaVia
                         resultData = onRequest(req.Url.AbsolutePath, reqData);
                     }
                     if (resultData == null) resultData = notFoundResponse;
-                    byte[] encodedResponse = Encoding.UTF8.GetBytes($"{resultData}" ?? "");
+                    byte[] encodedResponse = Encoding.UTF8.GetBytes(resultData.ToString());
                     resp.ContentType = "application/json";
                     resp.ContentEncoding = Encoding.UTF8;
                     resp.ContentLength64 = encodedResponse.Length;

@@ -235,8 +235,7 @@ namespace DravaVia.API.Data {
                     // failure.
                     if ((res["state"]?.ToString() ?? "") == "err") return;
                 }
-                var n = new PhoneNumber(api, res);
-                onready(n);
+                onready(new PhoneNumber(api, res));
             });
         }
 

@@ -164,8 +164,7 @@ namespace DravaVia.API.Data {
             }
             // Unparsable dates are traced and read as DateTime.MinValue, same as missing ones.
             try {
-                var dateVal = DateTime.Parse(json[key].ToString());
-                return dateVal;
+                return DateTime.Parse(json[key].ToString());
             } catch {
                 System.Diagnostics.Trace.WriteLine("Unable to parse DateTime for property " + key + ": " + json[key].ToString());
             }

@@ -77,7 +77,7 @@ namespace DravaVia.API.Data {
                 _type = StringVal("type");
                 _role = StringVal("role");
                 // Only the exact string "1" counts as sticky.
-                _sticky = StringVal("sticky") == "1" ? true : false;
+                _sticky = StringVal("sticky") == "1";
                 _created = DateTimeVal("created");
                 _hidden = DateTimeVal("hidden");
                 _message = StringVal("message");

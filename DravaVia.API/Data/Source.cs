@@ -67,8 +67,7 @@ namespace DravaVia.API.Data {
             _addonIdentifier = StringVal("addon_identifier");
             _settings = new DravaViaSettings("sources", _uid, "uid");
             if (Has("settings")) {
-                JsonObject jo = json["settings"] as JsonObject;
-                _settings.SetAllValues(jo);
+                _settings.SetAllValues(json["settings"] as JsonObject);
             }
         }
 
