@@ -525,11 +525,11 @@ namespace DravaVia.API
                     }
 
                     // what about errors returned as json?
-                    object dummy;
+                    object parsed;
                     // A body under 1024 bytes that parses as a JSON object with a state other than
                     // "ok" is treated as a server error and deleted. ready still receives the
                     // path, so callers must check that the file exists.
-                    if (File.Exists(filepath) && new FileInfo(filepath).Length < 1024 && SimpleJson.TryDeserializeObject(File.ReadAllText(filepath, Encoding.UTF8), out dummy) && dummy is JsonObject && Generics.Get<string>((JsonObject)dummy , "state", "ok") != "ok")
+                    if (File.Exists(filepath) && new FileInfo(filepath).Length < 1024 && SimpleJson.TryDeserializeObject(File.ReadAllText(filepath, Encoding.UTF8), out parsed) && parsed is JsonObject && Generics.Get<string>((JsonObject)parsed , "state", "ok") != "ok")
                         File.Delete(filepath);
 
                     if (ready != null) 

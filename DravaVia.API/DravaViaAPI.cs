@@ -2193,7 +2193,7 @@ namespace DravaVia.API
                 string origIp = ip;
                 // Only host names made of letters, digits, dots and hyphens, starting with a
                 // letter or digit, are passed to ping.
-                if (!IPAddress.TryParse(ip, out IPAddress foo) && Regex.IsMatch(ip, @"^[A-Za-z0-9][A-Za-z0-9.\-]*$"))
+                if (!IPAddress.TryParse(ip, out IPAddress address) && Regex.IsMatch(ip, @"^[A-Za-z0-9][A-Za-z0-9.\-]*$"))
                 {
                     var pingOut = Process.Start(new ProcessStartInfo("ping.exe", "-4 -n 1 " + ip)
                     {
@@ -2207,7 +2207,7 @@ namespace DravaVia.API
                         ip = m.Groups[1].Value;
                 }
 
-                if (IPAddress.TryParse(ip, out foo))
+                if (IPAddress.TryParse(ip, out address))
                 {
                     var arpOut = Process.Start(new ProcessStartInfo("arp.exe", "-a " + ip)
                     {

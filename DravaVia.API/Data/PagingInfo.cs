@@ -1,6 +1,6 @@
 namespace DravaVia.API.Data {
     public class PagingInfo : DravaViaDataObject {
-        private int _currenPage;
+        private int _currentPage;
         private int _offset;
         private int _rowsPerPage;
         private int _totalPages;
@@ -8,7 +8,7 @@ namespace DravaVia.API.Data {
 
         public int CurrentPage {
             get {
-                return _currenPage;
+                return _currentPage;
             }
         }
         public int Offset {
@@ -37,7 +37,7 @@ namespace DravaVia.API.Data {
         /// </summary>
         public PagingInfo(DravaViaAPI api, JsonObject json) : base(api, json) {
             if (json != null) {
-                _currenPage = IntVal("current_page");
+                _currentPage = IntVal("current_page");
                 _offset = IntVal("offset");
                 _rowsPerPage = IntVal("rows_per_page");
                 _totalPages = IntVal("total_pages");
