@@ -2195,31 +2195,31 @@ namespace DravaVia.API
                 // letter or digit, are passed to ping.
                 if (!IPAddress.TryParse(ip, out IPAddress address) && Regex.IsMatch(ip, @"^[A-Za-z0-9][A-Za-z0-9.\-]*$"))
                 {
-                    var pingOut = Process.Start(new ProcessStartInfo("ping.exe", "-4 -n 1 " + ip)
+                    var pingProcess = Process.Start(new ProcessStartInfo("ping.exe", "-4 -n 1 " + ip)
                     {
                         RedirectStandardOutput = true,
                         UseShellExecute = false,
                         CreateNoWindow = true
                     });
-                    var pinger = pingOut.StandardOutput.ReadToEnd();
-                    Match m = Regex.Match(pinger, @"([0-9]+.[0-9]+.[0-9]+.[0-9]+)");
+                    var pingOutput = pingProcess.StandardOutput.ReadToEnd();
+                    Match m = Regex.Match(pingOutput, @"([0-9]+.[0-9]+.[0-9]+.[0-9]+)");
                     if (m.Success)
                         ip = m.Groups[1].Value;
                 }
 
                 if (IPAddress.TryParse(ip, out address))
                 {
-                    var arpOut = Process.Start(new ProcessStartInfo("arp.exe", "-a " + ip)
+                    var arpProcess = Process.Start(new ProcessStartInfo("arp.exe", "-a " + ip)
                     {
                         RedirectStandardOutput = true,
                         UseShellExecute = false,
                         CreateNoWindow = true
                     });
-                    var arper = arpOut.StandardOutput.ReadToEnd();
-                    Match m2 = Regex.Match(arper, Regex.Escape(ip) + @"\s+([^\s]+)\s");
-                    if (m2.Success)
+                    var arpOutput = arpProcess.StandardOutput.ReadToEnd();
+                    Match macMatch = Regex.Match(arpOutput, Regex.Escape(ip) + @"\s+([^\s]+)\s");
+                    if (macMatch.Success)
                     {
-                        _ip2Mac[origIp] = m2.Groups[1].Value;
+                        _ip2Mac[origIp] = macMatch.Groups[1].Value;
                         return _ip2Mac[origIp];
                     }
                 }
