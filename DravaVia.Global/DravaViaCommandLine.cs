@@ -69,44 +69,44 @@ public class DravaViaCommandLine
 			Log.Write(" -> args[" + i++ + "] = " + arg);
 			// URI-style prefixes are collapsed first, so "dial:tel:+49 30" splits into ["dial",
 			// "+49 30"] rather than having "tel" taken as the number.
-			var s = arg.Replace(":tel:", ":").Replace(":callto:", ":").Replace(":dial:", ":").Replace(":dravavia:", ":").Trim().Split(':');
-			var text = s[0].ToLower();
+			var parts = arg.Replace(":tel:", ":").Replace(":callto:", ":").Replace(":dial:", ":").Replace(":dravavia:", ":").Trim().Split(':');
+			var command = parts[0].ToLower();
 			// Any number of leading '/' or '-' is accepted, so "--exit" and "/exit" both match
 			// "exit".
-			while (text.StartsWith("/") || text.StartsWith("-"))
+			while (command.StartsWith("/") || command.StartsWith("-"))
 			{
-				text = text.Substring(1);
+				command = command.Substring(1);
 			}
 
-			switch (text)
+			switch (command)
 			{
 				case "tel":
 				case "dial":
 				case "call":
 				case "dravavia":
 					// Only digits and '+' survive, e.g. "+49 (30) 123-4" becomes "+49301234".
-					_startCall = s.Length < 2 ? "" : Regex.Replace(s[1].Replace("%20", ""), "[^0-9+]", "");
-					if (s.Length > 2)
+					_startCall = parts.Length < 2 ? "" : Regex.Replace(parts[1].Replace("%20", ""), "[^0-9+]", "");
+					if (parts.Length > 2)
 					{
-						_startCallSource = Regex.Replace(s[2].Replace("%20", ""), "[^0-9a-zA-Z+]", "");
+						_startCallSource = Regex.Replace(parts[2].Replace("%20", ""), "[^0-9a-zA-Z+]", "");
 					}
 
-					if (s.Length > 3)
+					if (parts.Length > 3)
 					{
 						// Any value other than 1, on, true or yes leaves the call waiting for
 						// confirmation.
-						_startCallAutomatically = s[3].ToLower() == "1" || s[3].ToLower() == "on" || s[3].ToLower() == "true" || s[3].ToLower() == "yes";
+						_startCallAutomatically = parts[3].ToLower() == "1" || parts[3].ToLower() == "on" || parts[3].ToLower() == "true" || parts[3].ToLower() == "yes";
 					}
 
 					break;
 				case "accept":
 				case "answer":
-					_answerCall = s.Length < 2 ? "" : s[1].Replace("%20", "");
+					_answerCall = parts.Length < 2 ? "" : parts[1].Replace("%20", "");
 					break;
 				case "decline":
 				case "drop":
 				case "hangup":
-					_hangupCall = s.Length < 2 ? "" : s[1].Replace("%20", "");
+					_hangupCall = parts.Length < 2 ? "" : parts[1].Replace("%20", "");
 					break;
 				case "exit":
 					_exit = true;
@@ -131,7 +131,7 @@ public class DravaViaCommandLine
 					break;
 				case "setupfile":
 					// The rest is joined again, so a path with a drive letter like "C:\x" stays whole.
-					_setupFile = s.Length >= 2 ? string.Join(":", s, 1, s.Length - 1) : "";
+					_setupFile = parts.Length >= 2 ? string.Join(":", parts, 1, parts.Length - 1) : "";
 					break;
 				case "reportlogs":
 					_reportLogs = true;

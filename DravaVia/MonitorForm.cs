@@ -83,7 +83,7 @@ namespace DravaVia
         public async void Go()
         {
             string url = $"https://{DravaViaAPI.Instance.Server}/notify/monitor/?session_key={DravaViaAPI.Instance.SessionKey}&client_uid={DravaViaAPI.Instance.ClientKey}";
-            string swcPath = Path.Combine(DravaViaProgram.DataFolder, "WebView");
+            string userDataFolder = Path.Combine(DravaViaProgram.DataFolder, "WebView");
 
             try
             {
@@ -98,7 +98,7 @@ namespace DravaVia
                             options.AdditionalBrowserArguments = $"--proxy-server=\"{proxyUri.Host}:{proxyUri.Port}\"";
                         }
                     }
-                    webView2Environment = await CoreWebView2Environment.CreateAsync(null, swcPath, options);
+                    webView2Environment = await CoreWebView2Environment.CreateAsync(null, userDataFolder, options);
                 }
                 await html.EnsureCoreWebView2Async(webView2Environment);
             }
