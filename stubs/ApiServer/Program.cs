@@ -193,7 +193,7 @@ JsonObject Handle(string path, Dictionary<string, string> f, string clientKey, s
         case "addons/set":
         {
             var category = path.Split('/')[0];
-            Settings(category, F(category == "sources" ? "uid" : "identifier"))[F("name")] = F("value");
+            Settings(category, category == "sources" ? F("uid") : account + "/" + F("identifier"))[F("name")] = F("value");
             return Ok();
         }
         case "sources/items":
@@ -321,7 +321,7 @@ JsonObject Handle(string path, Dictionary<string, string> f, string clientKey, s
             return Page(knownAddons.Select(id => new JsonObject { ["identifier"] = id, ["avatar"] = $"https://{host}/api/downloads/getAddonAvatar?identifier={id}" }).ToList(), f);
         case "addons/get":
             if (!knownAddons.Contains(F("identifier"))) return Err("NOTFOUND");
-            return Ok(new JsonObject { ["settings"] = Settings("addons", F("identifier")).DeepClone(), ["version"] = "1.0.0.0" });
+            return Ok(new JsonObject { ["settings"] = Settings("addons", account + "/" + F("identifier")).DeepClone(), ["version"] = "1.0.0.0" });
         case "messages/add":
             state.Messages[F("type") + "_" + F("role")] = new JsonObject(f.Select(kv => KeyValuePair.Create(kv.Key, (JsonNode)kv.Value)));
             return Ok();
